@@ -245,7 +245,7 @@ namespace ElvaBex
                 foreach (var l in File.ReadAllLines(missingFile)) missing.Add(l);
             // Names already cached or known missing are dropped and duplicates removed; a shared
             // GIF is fetched once even if several jobs use it.
-            var todo = names.Where(n => !missing.Contains(n) && !File.Exists(Path.Combine(cache, n.Replace('/', '\\'))))
+            var todo = names.Where(n => !missing.Contains(n) && !File.Exists(Path.Combine(cache, n.Replace('/', Path.DirectorySeparatorChar))))
                 .Distinct().ToList();
             // E.g. 1200 distinct names with 1000 still to fetch reports 200 already here.
             var cached = names.Distinct().Count() - todo.Count;
@@ -305,7 +305,7 @@ namespace ElvaBex
         private static long Fetch(string name, string cache, HashSet<string> missing, bool probe)
         {
             // Slash-separated names map to subfolders of the cache, which are created on demand.
-            var path = Path.Combine(cache, name.Replace('/', '\\'));
+            var path = Path.Combine(cache, name.Replace('/', Path.DirectorySeparatorChar));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             Exception last = null;
             // Up to four attempts, waiting 1, 4 and then 9 seconds before the retries.
@@ -817,7 +817,7 @@ namespace ElvaBex
             var notOnServer = Download(names, log, progress);
             var cache = CacheDir;
             // Maps a GIF name to its cache path, or null when the server returned 404 for it.
-            Func<string, string> local = nm => notOnServer.Contains(nm) ? null : Path.Combine(cache, nm.Replace('/', '\\'));
+            Func<string, string> local = nm => notOnServer.Contains(nm) ? null : Path.Combine(cache, nm.Replace('/', Path.DirectorySeparatorChar));
             var stage = Path.Combine(gameRoot, BackupDir + ".staging");
             // A staging folder left by an interrupted run is discarded so stale sheets are not
             // copied in.
