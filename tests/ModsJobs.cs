@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
 using System.Web.Script.Serialization;
 using Xunit;
 
@@ -12,11 +10,6 @@ namespace ElvaBex.Tests {
         };
         const string IconsManifest = "{\"mod\":\"Icons.mod\",\"backupDir\":\"baked.before-icons\",\"files\":[\"ui/icons/item/potion.png\",\"ui/icons/item/new.png\"]";
 
-        static string IndexSha(Sandbox s) {
-            using (var h = SHA256.Create())
-                return string.Concat(h.ComputeHash(File.ReadAllBytes(Path.Combine(s.Species, "index.json"))).Select(b => b.ToString("x2")));
-        }
-
         [Fact]
         public void FolderPackageInstallThenUninstallLeavesTheGameAsItWas() {
             using (var s = new Sandbox()) {
@@ -24,7 +17,7 @@ namespace ElvaBex.Tests {
                 Directory.CreateDirectory(Path.GetDirectoryName(potion));
                 File.WriteAllText(potion, "potion");
                 var mods = Path.Combine(s.Dir, "mods");
-                Sandbox.Package(Path.Combine(mods, "icons"), "icons", IconsManifest + ",\"indexBaseSha256\":\"" + IndexSha(s) + "\"}", Icons);
+                Sandbox.Package(Path.Combine(mods, "icons"), "icons", IconsManifest + ",\"indexBaseSha256\":\"" + Payload.HashFile(Path.Combine(s.Species, "index.json")) + "\"}", Icons);
                 var before = s.Snapshot();
                 string output;
                 Assert.Equal(0, s.Run(out output, "--mod-install", mods, "--dir", s.Root));

@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -63,9 +62,7 @@ namespace ElvaBex.Tests {
 
         /// <summary>Every file under the game root with a hash of its content, by relative path.</summary>
         public Dictionary<string, string> Snapshot() {
-            using (var sha = SHA256.Create())
-                return Directory.GetFiles(Root, "*", SearchOption.AllDirectories).ToDictionary(
-                    f => f.Substring(Root.Length), f => Convert.ToBase64String(sha.ComputeHash(File.ReadAllBytes(f))));
+            return Directory.GetFiles(Root, "*", SearchOption.AllDirectories).ToDictionary(f => f.Substring(Root.Length), Payload.HashFile);
         }
 
         /// <summary>Writes a package folder: &lt;name&gt;-manifest.json with data.zip holding the given files.</summary>

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Reflection;
@@ -29,7 +30,7 @@ namespace ElvaBex.Tests {
                             form.Show();
                             Click(Field<ChoiceCard>(form, "cardClient"));
                             Assert.Equal("Client", Field<object>(form, "page").ToString());
-                            var row = Field<System.Collections.Generic.Dictionary<ClientPart, OptionRow>>(form, "partRows")[Client.Parts[0]];
+                            var row = Field<Dictionary<ClientPart, OptionRow>>(form, "partRows")[Client.Parts[0]];
                             var next = Field<GlassButton>(form, "btnNext");
                             Assert.False(row.Enabled);
                             Assert.Equal("Start Patch", next.Text);
