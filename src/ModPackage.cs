@@ -120,6 +120,7 @@ namespace ElvaBex {
             // Indexing throws when the key is absent, so backupDir and files are required keys.
             pkg.BackupDir = Convert.ToString(obj["backupDir"]);
             pkg.IndexSha = obj.ContainsKey("indexBaseSha256") ? Convert.ToString(obj["indexBaseSha256"]) : null;
+            pkg.Download = obj.ContainsKey("download") && Convert.ToBoolean(obj["download"]);
             pkg.IndexPatch = obj.ContainsKey("indexPatch") ? Convert.ToString(obj["indexPatch"]) : null;
             // indexPatch lives in the game root only; no nested paths allowed.
             if (pkg.IndexPatch != null) {

@@ -194,7 +194,7 @@ namespace ElvaBex
                     i++; if (i % 50 == 0) progress(i * 100 / p.Files.Count);
                     if (newIndexJson != null && string.Equals(rel, "ui/battle/species/index.json", StringComparison.OrdinalIgnoreCase)) continue;
                     ZipArchiveEntry e;
-                    if (!map.TryGetValue(rel, out e) || rel.Contains("..")) continue;
+                    if (!map.TryGetValue(rel, out e) || rel.Contains("..") || Path.IsPathRooted(rel)) continue;
                     string dest = Path.Combine(bakedDir, Rel(rel));
                     string sav = Path.Combine(bak, Rel(rel));
                     if (File.Exists(dest))
@@ -288,7 +288,7 @@ namespace ElvaBex
             int removed = 0, restored = 0;
             foreach (string rel in ReadAdded(bak))
             {
-                if (rel.Contains("..")) continue;
+                if (rel.Contains("..") || Path.IsPathRooted(rel)) continue;
                 string f = Path.Combine(bakedDir, Rel(rel));
                 if (File.Exists(f)) { File.Delete(f); removed++; }
             }

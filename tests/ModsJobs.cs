@@ -17,16 +17,23 @@ namespace ElvaBex.Tests {
                 Directory.CreateDirectory(Path.GetDirectoryName(potion));
                 File.WriteAllText(potion, "potion");
                 var mods = Path.Combine(s.Dir, "mods");
-                Sandbox.Package(Path.Combine(mods, "icons"), "icons", IconsManifest + ",\"indexBaseSha256\":\"" + Payload.HashFile(Path.Combine(s.Species, "index.json")) + "\"}", Icons);
+                var outside = Path.Combine(s.Dir, "outside.txt").Replace('\\', '/');
+                var zipped = new Dictionary<string, string>(Icons) { { outside, "not game data" } };
+                Sandbox.Package(Path.Combine(mods, "icons"), "icons", IconsManifest.Replace("\"files\":[", "\"files\":[\"" + outside + "\",") + ",\"indexBaseSha256\":\"" + Payload.HashFile(Path.Combine(s.Species, "index.json")) + "\"}", zipped);
                 var before = s.Snapshot();
                 string output;
                 Assert.Equal(0, s.Run(out output, "--mod-install", mods, "--dir", s.Root));
                 Assert.Equal("hd potion", File.ReadAllText(potion));
                 Assert.Equal("hd new", File.ReadAllText(Path.Combine(s.Baked, "ui", "icons", "item", "new.png")));
                 Assert.Equal("potion", File.ReadAllText(Path.Combine(s.Root, "baked.before-icons", "ui", "icons", "item", "potion.png")));
+                Assert.False(File.Exists(outside));
 
                 Assert.Equal(0, s.Run(out output, "--mod-uninstall", mods, "--dir", s.Root));
                 Assert.Equal(before, s.Snapshot());
+
+                var download = Sandbox.Package(Path.Combine(s.Dir, "download"), "mb", "{\"mod\":\"MB.mod\",\"backupDir\":\"baked.before-mb\",\"download\":true,\"files\":[]}", Icons);
+                Assert.Equal(0, s.Run(out output, "--mod-uninstall", download, "--dir", s.Root));
+                Assert.Contains("Moving Battlers: not installed", output);
             }
         }
 
