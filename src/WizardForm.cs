@@ -77,7 +77,7 @@ namespace ElvaBex
         readonly List<OptionRow> modRows = new List<OptionRow>();
 
         /// <summary>
-        /// Holds the full scan result, which may be longer than modRows. Each row's Tag2 points
+        /// Holds the full scan result, which may be longer than modRows. Each row's Tag points
         /// back to its package.
         /// </summary>
         List<ModPackage> packages = new List<ModPackage>();
@@ -314,12 +314,12 @@ namespace ElvaBex
             y += 52;
 
             Text_(client, "GAME CLIENT", Theme.Section, Theme.Cyan, new Rectangle(x + 4, y, 200, 16)); y += 18;
-            // One row per client part, each 52 px tall with a 2 px gap. Tag2 keeps the part for
+            // One row per client part, each 52 px tall with a 2 px gap. Tag keeps the part for
             // later lookups.
             foreach (var part in Client.Parts)
             {
                 var row = Add(client, new OptionRow { Title = part.Title, Description = part.Description,
-                    Bounds = new Rectangle(x, y, w, 52), Tag2 = part });
+                    Bounds = new Rectangle(x, y, w, 52), Tag = part });
                 row.CheckedChanged += delegate { UpdateButtons(); };
                 partRows[part] = row;
                 y += 54;
@@ -553,7 +553,7 @@ namespace ElvaBex
                 foreach (var pkg in packages.Take(4))
                 {
                     var row = Add(mods, new OptionRow { Title = pkg.DisplayName, Description = pkg.Summary,
-                        Bounds = new Rectangle(p.X + 16, y, p.Width - 32, 56), Tag2 = pkg });
+                        Bounds = new Rectangle(p.X + 16, y, p.Width - 32, 56), Tag = pkg });
                     row.CheckedChanged += delegate { UpdateButtons(); };
                     modRows.Add(row);
                     y += 58;
@@ -574,7 +574,7 @@ namespace ElvaBex
             string gameRoot = app == null ? null : Client.GameRoot(app);
             foreach (var row in modRows)
             {
-                var pkg = (ModPackage)row.Tag2;
+                var pkg = (ModPackage)row.Tag;
                 if (gameRoot == null)
                 {
                     row.Status = "Game not found"; row.StatusColor = Theme.Bad; row.Enabled = false; row.Checked = false;
@@ -731,7 +731,7 @@ namespace ElvaBex
             if (!install) picked.Reverse();          // undo in reverse so files put back cleanly
             foreach (var row in picked)
             {
-                ModPackage pkg = (ModPackage)row.Tag2;
+                ModPackage pkg = (ModPackage)row.Tag;
                 steps.Add(new Step
                 {
                     Name = (install ? "Installing " : "Uninstalling ") + pkg.DisplayName,
