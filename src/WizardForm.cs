@@ -58,7 +58,7 @@ namespace ElvaBex
         readonly GlassButton btnExtra = new GlassButton("Launch RalriFen", false);
 
         /// <summary>
-        /// Each page's controls are kept in their own list. Text_ and Add put a control both on the
+        /// Each page's controls are kept in their own list. PageLabel and Add put a control both on the
         /// form and in one list, and ShowPage switches visibility list by list.
         /// </summary>
         readonly List<Control> welcome = new List<Control>();
@@ -140,8 +140,8 @@ namespace ElvaBex
             {
                 // When no embedded art exists, a loose file is looked up instead. If neither is
                 // found, art stays null and OnPaintBackground draws a gradient.
-                string art2 = Payload.FindFile("wizard-bg.jpg");
-                if (art2 != null) art = Image.FromFile(art2);
+                string artFile = Payload.FindFile("wizard-bg.jpg");
+                if (artFile != null) art = Image.FromFile(artFile);
             }
 
             // The given folder is kept only if an app folder resolves from it; otherwise the
@@ -195,7 +195,7 @@ namespace ElvaBex
         /// UseMnemonic is off so an ampersand prints as itself, as in "Launcher &amp; Client
         /// Patch", instead of underlining the next letter.
         /// </summary>
-        Label Text_(List<Control> pageList, string text, Font f, Color c, Rectangle r)
+        Label PageLabel(List<Control> pageList, string text, Font f, Color c, Rectangle r)
         {
             var l = new Label { Text = text, Font = f, ForeColor = c, BackColor = Color.Transparent, Bounds = r, AutoSize = false, UseMnemonic = false };
             Controls.Add(l); pageList.Add(l); return l;
@@ -224,7 +224,7 @@ namespace ElvaBex
                 // so it is drawn about 1067 px wide and offset about 143 px left.
                 float scale = Math.Max((float)r.Width / art.Width, (float)r.Height / art.Height);
                 float w = art.Width * scale, h = art.Height * scale;
-                g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 g.DrawImage(art, (r.Width - w) / 2, (r.Height - h) / 2, w, h);
                 // The horizontal overlay goes from alpha 236 on the left to 150 on the right, so
                 // the art stays darker behind the left-aligned text.
@@ -290,8 +290,8 @@ namespace ElvaBex
 
             // Both status lines start empty and are filled by RefreshWelcome each time Welcome is
             // shown or the folder changes.
-            lblGame = Text_(welcome, "", Theme.Small, Theme.Muted, new Rectangle(40, 466, ClientSize.Width - 200, 20));
-            lblLauncher = Text_(welcome, "", Theme.Small, Theme.Muted, new Rectangle(40, 486, ClientSize.Width - 200, 20));
+            lblGame = PageLabel(welcome, "", Theme.Small, Theme.Muted, new Rectangle(40, 466, ClientSize.Width - 200, 20));
+            lblLauncher = PageLabel(welcome, "", Theme.Small, Theme.Muted, new Rectangle(40, 486, ClientSize.Width - 200, 20));
             btnChangeGame = Add(welcome, new GlassButton("Change folder", false) { Bounds = new Rectangle(ClientSize.Width - 170, 462, 140, 42) });
             btnChangeGame.Click += delegate { PickGameDir(); };
         }
@@ -303,7 +303,7 @@ namespace ElvaBex
             // pushes everything below it down.
             int x = p.X + 16, w = p.Width - 32, y = p.Y + 14;
 
-            Text_(client, "WHAT TO DO", Theme.Section, Theme.Cyan, new Rectangle(x + 4, y, 200, 16)); y += 20;
+            PageLabel(client, "WHAT TO DO", Theme.Section, Theme.Cyan, new Rectangle(x + 4, y, 200, 16)); y += 20;
             // Both radios share the group "client". Only rClientInstall is wired to RefreshClient,
             // so switching modes refreshes through that row's Checked change.
             rClientInstall = Add(client, new OptionRow { Radio = true, Group = "client", Compact = true,
@@ -313,7 +313,7 @@ namespace ElvaBex
             rClientInstall.CheckedChanged += delegate { RefreshClient(); };
             y += 52;
 
-            Text_(client, "GAME CLIENT", Theme.Section, Theme.Cyan, new Rectangle(x + 4, y, 200, 16)); y += 18;
+            PageLabel(client, "GAME CLIENT", Theme.Section, Theme.Cyan, new Rectangle(x + 4, y, 200, 16)); y += 18;
             // One row per client part, each 52 px tall with a 2 px gap. Tag keeps the part for
             // later lookups.
             foreach (var part in Client.Parts)
@@ -326,7 +326,7 @@ namespace ElvaBex
             }
 
             y += 6;
-            Text_(client, "LAUNCHER", Theme.Section, Theme.Cyan, new Rectangle(x + 4, y, 200, 16)); y += 18;
+            PageLabel(client, "LAUNCHER", Theme.Section, Theme.Cyan, new Rectangle(x + 4, y, 200, 16)); y += 18;
             rowLauncher = Add(client, new OptionRow { Title = "Dark Glass Launcher",
                 Description = "Restyled launcher with art backgrounds and a working Remember Me. Installed beside the original.",
                 Bounds = new Rectangle(x, y, w, 52) });
@@ -345,7 +345,7 @@ namespace ElvaBex
             Rectangle p = Panel;
             int x = p.X + 16, w = p.Width - 32, y = p.Y + 14;
 
-            Text_(mods, "WHAT TO DO", Theme.Section, Theme.Cyan, new Rectangle(x + 4, y, 200, 16)); y += 20;
+            PageLabel(mods, "WHAT TO DO", Theme.Section, Theme.Cyan, new Rectangle(x + 4, y, 200, 16)); y += 20;
             rModInstall = Add(mods, new OptionRow { Radio = true, Group = "mods", Compact = true,
                 Title = "Install", Bounds = new Rectangle(x, y, 200, 38) });
             rModUninstall = Add(mods, new OptionRow { Radio = true, Group = "mods", Compact = true,
@@ -353,16 +353,16 @@ namespace ElvaBex
             rModInstall.CheckedChanged += delegate { RefreshMods(false); };
             y += 52;
 
-            Text_(mods, "MODS FOUND", Theme.Section, Theme.Cyan, new Rectangle(x + 4, y, 200, 16));
+            PageLabel(mods, "MODS FOUND", Theme.Section, Theme.Cyan, new Rectangle(x + 4, y, 200, 16));
             // Shown in place of the rows when a scan finds nothing; RefreshMods controls its
             // visibility.
-            lblModsEmpty = Text_(mods, "No converted mods found yet. Choose the folder that holds them (each mod is a *-manifest.json with its .zip files), for example MODS\\converted.",
+            lblModsEmpty = PageLabel(mods, "No converted mods found yet. Choose the folder that holds them (each mod is a *-manifest.json with its .zip files), for example MODS\\converted.",
                 Theme.Body, Theme.Muted, new Rectangle(x + 4, y + 26, w - 8, 60));
 
             // With the 416 px panel this is p.Y + 362. Four 58 px rows starting at p.Y + 104 end
             // at p.Y + 334, so four is the most that fit above the folder label.
             int bottom = p.Bottom - 54;
-            lblModsDir = Text_(mods, "", Theme.Small, Theme.Muted, new Rectangle(x + 4, bottom + 2, w - 170, 36));
+            lblModsDir = PageLabel(mods, "", Theme.Small, Theme.Muted, new Rectangle(x + 4, bottom + 2, w - 170, 36));
             btnModsDir = Add(mods, new GlassButton("Mods folder...", false) { Bounds = new Rectangle(p.Right - 172, bottom - 2, 156, 42) });
             btnModsDir.Click += delegate { PickModsDir(); };
         }
@@ -370,7 +370,7 @@ namespace ElvaBex
         void BuildProgress()
         {
             Rectangle p = Panel;
-            lblStep = Text_(progress, "", Theme.RowTitle, Theme.Text, new Rectangle(p.X + 20, p.Y + 18, p.Width - 40, 22));
+            lblStep = PageLabel(progress, "", Theme.RowTitle, Theme.Text, new Rectangle(p.X + 20, p.Y + 18, p.Width - 40, 22));
             bar = Add(progress, new GlassProgress { Bounds = new Rectangle(p.X + 20, p.Y + 46, p.Width - 40, 14) });
             // A read-only multi-line box fills the panel below the bar. Log appends a timestamped
             // line to it for each message.
@@ -516,9 +516,9 @@ namespace ElvaBex
                 row.Checked = row.Enabled;
                 row.Invalidate();
             }
-            PartState launchS = Launcher.State();
-            Color lc; rowLauncher.Status = StateText(launchS, out lc); rowLauncher.StatusColor = lc;
-            bool launchPayload = Payload.Has("ralrifen-launcher-darkglass.exe");
+            PartState launcherState = Launcher.State();
+            Color lc; rowLauncher.Status = StateText(launcherState, out lc); rowLauncher.StatusColor = lc;
+            bool launchPayload = Payload.Has(Launcher.PayloadName);
             // A missing launcher takes priority over a missing payload, and either one replaces
             // the state text.
             if (!Launcher.Found) { rowLauncher.Status = "Launcher not found"; rowLauncher.StatusColor = Theme.Bad; }
@@ -567,8 +567,8 @@ namespace ElvaBex
             // Mods.HasBuiltIn and shown as built into the patcher. When none qualify, the single
             // text "(no mods folder yet)" is shown.
             lblModsDir.Text = "Looking in: " + string.Join("  |  ",
-                Mods.DefaultRoots().Where(r => r == "<built in>" ? Mods.HasBuiltIn() : Directory.Exists(r))
-                    .Select(r => r == "<built in>" ? "built into the patcher" : r).DefaultIfEmpty("(no mods folder yet)").ToArray());
+                Mods.DefaultRoots().Where(r => r == Mods.BuiltInRoot ? Mods.HasBuiltIn() : Directory.Exists(r))
+                    .Select(r => r == Mods.BuiltInRoot ? "built into the patcher" : r).DefaultIfEmpty("(no mods folder yet)").ToArray());
 
             bool install = rModInstall.Checked;
             string gameRoot = app == null ? null : Client.GameRoot(app);
@@ -585,7 +585,7 @@ namespace ElvaBex
                 row.StatusColor = installed ? Theme.Ok : Theme.Dim;
                 // Install mode enables every row and preselects those not installed. Uninstall
                 // mode enables and preselects only installed ones.
-                row.Enabled = install ? true : installed;
+                row.Enabled = install || installed;
                 row.Checked = install ? !installed : installed;
                 row.Invalidate();
             }
@@ -692,12 +692,10 @@ namespace ElvaBex
             {
                 foreach (var part in parts)
                 {
-                    // Copies the loop item into a local so each step's closure keeps its own part.
-                    ClientPart pt = part;
                     steps.Add(new Step
                     {
-                        Name = (install ? "Installing " : "Removing ") + pt.Title,
-                        Run = (log, prog) => { if (install) Client.Install(app, pt, log); else Client.Remove(app, pt, log); }
+                        Name = (install ? "Installing " : "Removing ") + part.Title,
+                        Run = (log, prog) => { if (install) Client.Install(app, part, log); else Client.Remove(app, part, log); }
                     });
                 }
                 // Added once, after all part steps and only when some part was chosen, so the cfg
@@ -915,7 +913,7 @@ namespace ElvaBex
                     // the patcher and keeps only the one whose display name matches "HD Items",
                     // ignoring case. The name starts after the 10 characters of "<built in>" and
                     // the colon.
-                    if (oneMod.StartsWith("<built in>:", StringComparison.Ordinal)) { only = oneMod.Substring("<built in>".Length + 1); oneMod = "<built in>"; }
+                    if (oneMod.StartsWith(Mods.BuiltInRoot + ":", StringComparison.Ordinal)) { only = oneMod.Substring(Mods.BuiltInRoot.Length + 1); oneMod = Mods.BuiltInRoot; }
                     var roots = new[] { oneMod };
                     var found = Mods.Scan(roots, Console.Error.WriteLine);
                     if (only != null) found = found.Where(f => string.Equals(f.DisplayName, only, StringComparison.OrdinalIgnoreCase)).ToList();
