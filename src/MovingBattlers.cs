@@ -176,7 +176,7 @@ namespace ElvaBex
                     var backStem = rec.ContainsKey("backStem") ? Convert.ToString(rec["backStem"]) : dex + "-back";
                     // Entries whose "src" is "bw" get no 80 px padding; all other fronts do, while
                     // backs never do.
-                    var femaleEntry = rec.ContainsKey("src") && Convert.ToString(rec["src"]) == "bw";
+                    var bwEntry = rec.ContainsKey("src") && Convert.ToString(rec["src"]) == "bw";
                     foreach (var back in new[] { false, true })
                     {
                         var field = back ? "backAnim" : "anim";
@@ -186,13 +186,13 @@ namespace ElvaBex
                         // normal side be animated.
                         if (Array.IndexOf(KeepFrom, SrcOf(rec, field)) >= 0) continue;   // another mod's
                         var dir = back ? "back/" : "";
-                        var stem2 = back ? backStem : stem;
-                        var pad80 = !back && !femaleEntry;
+                        var sideStem = back ? backStem : stem;
+                        var pad80 = !back && !bwEntry;
                         jobs.Add(new Job { Table = table, Key = kv.Key, Field = field,
-                            Gif = dir + sub + GifName(dex) + ".gif", OutFile = stem2 + "-anim-pkbw.png", Pad80 = pad80 });
+                            Gif = dir + sub + GifName(dex) + ".gif", OutFile = sideStem + "-anim-pkbw.png", Pad80 = pad80 });
                         if (Array.IndexOf(KeepFrom, SrcOf(rec, shinyField)) < 0)
                             jobs.Add(new Job { Table = table, Key = kv.Key, Field = shinyField,
-                                Gif = dir + "shiny/" + sub + GifName(dex) + ".gif", OutFile = stem2 + "-anim-pkbw-shiny.png", Pad80 = pad80 });
+                                Gif = dir + "shiny/" + sub + GifName(dex) + ".gif", OutFile = sideStem + "-anim-pkbw-shiny.png", Pad80 = pad80 });
                     }
                 }
             }
@@ -202,8 +202,8 @@ namespace ElvaBex
             object mh;
             // The index's "missing" list marks species the game lacks a sprite for; its values are
             // parsed leniently, so strings or numbers both count.
-            if (index.TryGetValue("missing", out mh) && mh is System.Collections.IEnumerable)
-                foreach (var m in (System.Collections.IEnumerable)mh) { int v; if (int.TryParse(Convert.ToString(m), out v)) missing.Add(v); }
+            if (index.TryGetValue("missing", out mh) && mh is IEnumerable)
+                foreach (var m in (IEnumerable)mh) { int v; if (int.TryParse(Convert.ToString(m), out v)) missing.Add(v); }
             var sprites = index.ContainsKey("sprites") ? index["sprites"] as Dictionary<string, object> : null;
             for (var dex = 650; dex <= DerivedMax; dex++)
             {
@@ -449,14 +449,14 @@ namespace ElvaBex
                     // this frame is painted.
                     var before = disposal == 3 ? (int[])canvas.Clone() : null;
                     var interlace = (fl & 0x40) != 0;
-                    var rows = new int[h]; int n2 = 0;
+                    var rows = new int[h]; int rowCount = 0;
                     if (interlace)
                     {
                         // Interlaced frames store rows in four passes; rows maps the i-th stored
                         // row to its real y, e.g. with h = 10 the order is 0, 8, 4, 2, 6, 1, 3, 5,
                         // 7, 9.
                         foreach (var pass in new[] { new[] { 0, 8 }, new[] { 4, 8 }, new[] { 2, 4 }, new[] { 1, 2 } })
-                            for (var y = pass[0]; y < h; y += pass[1]) rows[n2++] = y;
+                            for (var y = pass[0]; y < h; y += pass[1]) rows[rowCount++] = y;
                     }
                     else for (var y = 0; y < h; y++) rows[y] = y;
                     for (var i = 0; i < h; i++)
@@ -888,12 +888,12 @@ namespace ElvaBex
                             }
                             else
                             {
-                                var fr = ReadGif(gifPath);
-                                var seqs2 = new List<List<Frame>> { fr };
-                                var box2 = Box(seqs2);
-                                if (box2 != null)
+                                var frames = ReadGif(gifPath);
+                                var seqs = new List<List<Frame>> { frames };
+                                var box = Box(seqs);
+                                if (box != null)
                                 {
-                                    var sh = Build(seqs2, box2, j.Pad80);
+                                    var sh = Build(seqs, box, j.Pad80);
                                     SavePng(sh.Imgs[0], sh, Path.Combine(stage, j.OutFile));
                                     lock (gate)
                                     {
@@ -908,10 +908,10 @@ namespace ElvaBex
                             }
                         }
                         catch (Exception ex) { lock (gate) { if (fail == null) fail = new InvalidOperationException(j.Gif + ": " + ex.Message, ex); } }
-                        int d2; lock (gate) d2 = ++done;
+                        int doneNow; lock (gate) doneNow = ++done;
                         // Conversion covers 60-95 of the progress, e.g. 500 of 1000 jobs reports
                         // 77.
-                        if (d2 % 50 == 0) progress(60 + d2 * 35 / jobs.Count);
+                        if (doneNow % 50 == 0) progress(60 + doneNow * 35 / jobs.Count);
                     }
                 }) { IsBackground = true }).Start();
             foreach (var th in workers) th.Join();
@@ -926,7 +926,7 @@ namespace ElvaBex
                 var target = Path.Combine(speciesDir, f);
                 // Back up (and restore on Remove) a file that was in the way; a new file is
                 // listed in added.txt.
-                var keep = Path.Combine(new[] { backupDir, "ui", "battle", "species", f });
+                var keep = Path.Combine(backupDir, "ui", "battle", "species", f);
                 // An existing file is backed up once, on the first install that replaces it, and
                 // never when this mod created it.
                 if (File.Exists(target))
@@ -977,33 +977,32 @@ namespace ElvaBex
             foreach (var t in applied)
             {
                 object cv;
-                var cur2 = cur.TryGetValue(t.Key, out cv) ? cv as Dictionary<string, object> : null;
-                var a2 = t.Value as Dictionary<string, object>;
+                var curTable = cur.TryGetValue(t.Key, out cv) ? cv as Dictionary<string, object> : null;
+                var appliedTable = t.Value as Dictionary<string, object>;
                 // A table missing from either side is skipped, as is a record the current index no
                 // longer has.
-                if (cur2 == null || a2 == null) continue;
-                Dictionary<string, object> bt;
+                if (curTable == null || appliedTable == null) continue;
                 // The prior store gains a table and a record the first time they are needed.
                 if (!prior.ContainsKey(t.Key)) prior[t.Key] = new Dictionary<string, object>();
-                bt = (Dictionary<string, object>)prior[t.Key];
-                foreach (var e in a2)
+                var priorTable = (Dictionary<string, object>)prior[t.Key];
+                foreach (var e in appliedTable)
                 {
                     object cr;
-                    var cur_r = cur2.TryGetValue(e.Key, out cr) ? cr as Dictionary<string, object> : null;
-                    if (cur_r == null) continue;
-                    if (!bt.ContainsKey(e.Key)) bt[e.Key] = new Dictionary<string, object>();
-                    var bf = (Dictionary<string, object>)bt[e.Key];
+                    var curRec = curTable.TryGetValue(e.Key, out cr) ? cr as Dictionary<string, object> : null;
+                    if (curRec == null) continue;
+                    if (!priorTable.ContainsKey(e.Key)) priorTable[e.Key] = new Dictionary<string, object>();
+                    var priorRec = (Dictionary<string, object>)priorTable[e.Key];
                     foreach (var f in (Dictionary<string, object>)e.Value)
                     {
-                        var src = SrcOf(cur_r, f.Key);
+                        var src = SrcOf(curRec, f.Key);
                         // A field now made by a mod in KeepFrom is left in place even if this mod
                         // applied one earlier.
                         if (Array.IndexOf(KeepFrom, src) >= 0) continue;          // another mod's
                         // A field's original value is saved only once and only when it is not
                         // already this mod's own, so repeated installs keep the true original; an
                         // absent field is saved as null.
-                        if (src != Src && !bf.ContainsKey(f.Key)) bf[f.Key] = cur_r.ContainsKey(f.Key) ? cur_r[f.Key] : null;
-                        cur_r[f.Key] = f.Value;
+                        if (src != Src && !priorRec.ContainsKey(f.Key)) priorRec[f.Key] = curRec.ContainsKey(f.Key) ? curRec[f.Key] : null;
+                        curRec[f.Key] = f.Value;
                         if (f.Key == "anim" || f.Key == "backAnim") n++;
                     }
                 }
@@ -1098,20 +1097,20 @@ namespace ElvaBex
             // Merges applied-fields.json into an index the game restored, saving any new originals
             // into prior-fields.json.
             var backupDir = Path.Combine(gameRoot, BackupDir);
-            var applied = Path.Combine(backupDir, AppliedFile);
+            var appliedFile = Path.Combine(backupDir, AppliedFile);
             var priorFile = Path.Combine(backupDir, PriorFile);
             var idxFile = Path.Combine(Mods.Baked(gameRoot), "ui", "battle", "species", "index.json");
             // Without an applied-fields record or an index there is nothing to put back.
-            if (!File.Exists(applied) || !File.Exists(idxFile)) return;
+            if (!File.Exists(appliedFile) || !File.Exists(idxFile)) return;
             var js = Json();
             var cur = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(idxFile, Encoding.UTF8));
-            var a = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(applied, Encoding.UTF8));
-            var b = File.Exists(priorFile)
+            var applied = js.Deserialize<Dictionary<string, object>>(File.ReadAllText(appliedFile, Encoding.UTF8));
+            var prior = File.Exists(priorFile)
                 ? js.Deserialize<Dictionary<string, object>>(File.ReadAllText(priorFile, Encoding.UTF8))
                 : new Dictionary<string, object>();
             // Merge skips fields another mod now owns and saves the restored values as new prior
             // values.
-            var n = Merge(cur, a, b);
+            var n = Merge(cur, applied, prior);
             // A shiny-capable sprite whose normal side is animated by this mod but has no shiny
             // animation gets a one-frame shiny entry.
             var shinyFixed = 0;
@@ -1145,7 +1144,7 @@ namespace ElvaBex
             // The marker is replaced with one holding just the commit; prior values are written
             // before the index, as in Install.
             cur["movingBattlers"] = new Dictionary<string, object> { { "commit", Commit } };
-            File.WriteAllText(priorFile, js.Serialize(b), new UTF8Encoding(false));
+            File.WriteAllText(priorFile, js.Serialize(prior), new UTF8Encoding(false));
             File.WriteAllText(idxFile, js.Serialize(cur), new UTF8Encoding(false));
             log("Moving Battlers: kept its animations (" + n + " battler sides) in the restored sprite index." +
                 (shinyFixed > 0 ? " " + shinyFixed + " shiny sides now stand still; install Moving Battlers again to animate them." : ""));
